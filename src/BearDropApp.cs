@@ -176,9 +176,8 @@ namespace BearDrop
                 Localizer.Translate("BearDrop 需要在局域网里和你的手机通信。\n\nWindows 第一次可能会弹出防火墙提示，请勾选「专用网络」并点「允许访问」。\n\n只在你信任的 Wi‑Fi（如家里）使用。",
                     "BearDrop talks to your phone over the local network.\n\nWindows may ask about the firewall the first time — please tick “Private networks” and click “Allow access”.\n\nUse it only on a Wi‑Fi you trust, such as at home."),
                 "BearDrop");
-            // WriteAllText does not create the BearDrop folder, so if it is missing the marker is
-            // not written and the note shows on the next run too.
-            try { File.WriteAllText(marker, "1"); } catch { }
+            // The BearDrop folder is created first, since WriteAllText does not create it.
+            try { Directory.CreateDirectory(Path.GetDirectoryName(marker)); File.WriteAllText(marker, "1"); } catch { }
         }
 
         /// <summary>
