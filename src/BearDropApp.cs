@@ -99,8 +99,8 @@ namespace BearDrop
 
         private void OnStart()
         {
-            // A failed start only shows a message; the form still opens, and the labels, page link
-            // and share list are filled in even though nothing is listening.
+            // A failed start shows a message and the form still opens; the status line then says
+            // the service is not running.
             try { server.Start(); }
             catch (Exception e)
             { MessageBox.Show(this, Localizer.Translate("无法启动服务：", "Could not start the service: ") + e.Message, "BearDrop"); }
@@ -115,7 +115,9 @@ namespace BearDrop
         private void ApplyText()
         {
             langBtn.Text = Localizer.IsChinese ? "EN" : "中";
-            status.Text = Localizer.Translate("正在运行 — 已在浏览器打开页面", "Running — page opened in your browser");
+            status.Text = server.Running
+                ? Localizer.Translate("正在运行 — 已在浏览器打开页面", "Running — page opened in your browser")
+                : Localizer.Translate("服务未启动", "The service is not running");
             urlLabel.Text = Localizer.Translate("手机扫码或打开：", "On your phone, scan the QR or open: ") + server.MobileUrl();
             openPageBtn.Text = Localizer.Translate("重新打开页面", "Open page");
             addBtn.Text = Localizer.Translate("添加文件（给手机下载）", "Add files to share");

@@ -387,14 +387,20 @@ namespace BearDrop
             string cl;
             if (headers.TryGetValue("Content-Length", out cl)) long.TryParse(cl, out len);
 
-            // The name is chosen before writing, so two uploads of the same name at once can pick
-            // the same free path.
-            string savePath = UniquePath(Path.Combine(ReceivedDir, name));
+            string savePath = null;
             bool ok = true;
             try
             {
                 Directory.CreateDirectory(ReceivedDir);
-                using (FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                FileStream fs;
+                // The name is chosen and the file created under one lock, so two uploads of the same
+                // name at once get different paths.
+                lock (gate)
+                {
+                    savePath = UniquePath(Path.Combine(ReceivedDir, name));
+                    fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None);
+                }
+                using (fs)
                 {
                     byte[] buf = new byte[64 * 1024];
                     long left = len;
@@ -404,9 +410,8 @@ namespace BearDrop
                     {
                         int want = (int)Math.Min(left, (long)buf.Length);
                         int r = bs.Read(buf, 0, want);
-                        // An early end of stream ends the copy without an error, so a cut-off
-                        // upload is kept as a shorter file and reported as received.
-                        if (r <= 0) break;
+                        // An early end of stream fails the upload, so a cut-off file is not kept.
+                        if (r <= 0) throw new IOException("upload cut off");
                         fs.Write(buf, 0, r);
                         left -= r;
                     }

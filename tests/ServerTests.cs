@@ -45,17 +45,19 @@ namespace BearDrop.Tests
             public string Text { get { return Encoding.UTF8.GetString(Body); } }
         }
 
-        // One raw HTTP/1.1 exchange; the server closes the connection after its answer.
-        static Reply Send(Server s, string method, string target, string headers = "", byte[] body = null)
+        // One raw HTTP/1.1 exchange; the server closes the connection after its answer. A cut-off
+        // request claims one byte more than its body and then ends its side of the connection.
+        static Reply Send(Server s, string method, string target, string headers = "", byte[] body = null, bool cutOff = false)
         {
             body = body ?? new byte[0];
             using (TcpClient c = new TcpClient("127.0.0.1", s.Port))
             using (NetworkStream ns = c.GetStream())
             {
                 byte[] head = Encoding.ASCII.GetBytes(method + " " + target + " HTTP/1.1\r\nHost: 127.0.0.1\r\n" + headers
-                    + "Content-Length: " + body.Length + "\r\n\r\n");
+                    + "Content-Length: " + (body.Length + (cutOff ? 1 : 0)) + "\r\n\r\n");
                 ns.Write(head, 0, head.Length);
                 ns.Write(body, 0, body.Length);
+                if (cutOff) c.Client.Shutdown(SocketShutdown.Send);
                 MemoryStream ms = new MemoryStream();
                 ns.CopyTo(ms);
                 byte[] all = ms.ToArray();
@@ -163,6 +165,9 @@ namespace BearDrop.Tests
             Assert.Equal("{\"ok\":true}", r.Text);
             Send(s, "POST", "/up?k=" + s.Token, "X-Filename: my%20photo.txt\r\n", body);
             Send(s, "POST", "/up?k=" + s.Token, "X-Filename: ..%2F..%2Fx.txt\r\n", body);
+            Reply cut = Send(s, "POST", "/up?k=" + s.Token, "X-Filename: cut.txt\r\n", body, true);
+            Assert.Equal(500, cut.Status);
+            Assert.Equal("{\"ok\":false}", cut.Text);
 
             string first = Path.Combine(s.ReceivedDir, "my photo.txt");
             Assert.Equal(new[] { first, Path.Combine(s.ReceivedDir, "my photo (1).txt"), Path.Combine(s.ReceivedDir, "x.txt") }, got);
