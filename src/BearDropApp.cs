@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
-using System.Net.Sockets;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 
 namespace BearDrop
 {
