@@ -50,22 +50,21 @@ namespace BearDrop
         // Default upload target: Downloads first, Desktop second.
         static string DefaultReceivedDir()
         {
-            string n;
+            string parent;
             try
             {
                 string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string dl = Path.Combine(home, "Downloads");
-                string downloads = Directory.Exists(dl)
+                parent = Directory.Exists(dl)
                     ? dl
                     : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                n = downloads;
             }
             catch
             {
-                n = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                parent = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             }
             // Keep a BearDrop subfolder under whatever parent we chose
-            string d = Path.Combine(n, "BearDrop");
+            string d = Path.Combine(parent, "BearDrop");
             try { Directory.CreateDirectory(d); } catch { }
             return d;
         }
@@ -157,10 +156,9 @@ namespace BearDrop
                 TcpClient c;
                 try { c = l.AcceptTcpClient(); }
                 catch { break; }
-                TcpClient cc = c;
                 // Each connection runs on its own background thread, and any exception there is
                 // swallowed so one bad request cannot end the process.
-                Thread t = new Thread(delegate() { try { Handle(cc); } catch { } });
+                Thread t = new Thread(delegate() { try { Handle(c); } catch { } });
                 t.IsBackground = true;
                 t.Start();
             }
@@ -408,7 +406,7 @@ namespace BearDrop
                     // length gives 0, which still creates an empty file and reports success.
                     while (left > 0)
                     {
-                        int want = (int)Math.Min(left, (long)buf.Length);
+                        int want = (int)Math.Min(left, buf.Length);
                         int r = bs.Read(buf, 0, want);
                         // An early end of stream fails the upload, so a cut-off file is not kept.
                         if (r <= 0) throw new IOException("upload cut off");
